@@ -1,6 +1,5 @@
 using Lorvinor.Elvis.OpcUa;
 using Lorvinor.Elvis.OpcUa.Design.Properties;
-using Lorvinor.Elvis.OpcUaClient;
 using Microsoft.Windows.Design.Metadata;
 using System.ComponentModel;
 
