@@ -262,7 +262,7 @@ namespace Lorvinor.Elvis.OpcUa
             if (!IsConnected)
                 return null;  //can't check anything, so do nothing
 
-            var nodeId = new OpcNodeId(datapoint.ProcessAddress.Address);
+            var nodeId = new OpcNodeId(ValueHelper.ToNamespaceIndex(datapoint.ProcessAddress.Address, _namespaces, Log));
             if (!(_client.BrowseNode(nodeId) is OpcVariableNodeInfo variable))
                 return null;
 
@@ -272,7 +272,7 @@ namespace Lorvinor.Elvis.OpcUa
 
             var opcDataType = dataType.UnderlyingType;
 
-            if (dataType.Equals(datapoint.DatapointType.DataType) && datapoint.DatapointType.DataType != typeof(object) && (int)opcDataType != int.MaxValue && datapoint.DatapointType.DataType != typeof(string) && opcDataType != OpcDataType.String &&
+            if (GetTypeFromOpcTypeNodeInfo(dataType) != datapoint.DatapointType.DataType && datapoint.DatapointType.DataType != typeof(object) && (int)opcDataType != int.MaxValue && datapoint.DatapointType.DataType != typeof(string) && opcDataType != OpcDataType.String &&
                 !((opcDataType == OpcDataType.Int16 && datapoint.DatapointType.DataType == typeof(int)) ||
                 (opcDataType == OpcDataType.Int32 && datapoint.DatapointType.DataType == typeof(short)) ||
                 (opcDataType == OpcDataType.Float && datapoint.DatapointType.DataType == typeof(double)) ||
