@@ -127,13 +127,11 @@ namespace Lorvinor.Elvis.Server
         {
             Address = address;
             Value = value;
-            Timestamp = timestamp;
             EventType = eventType;
         }
 
         public string Address { get; }
         public object Value { get; }
-        public DateTime? Timestamp { get; }
         public DebugProcessPortEventType EventType { get; }
     }
 
@@ -212,12 +210,10 @@ namespace Lorvinor.Elvis.Server.DesignSupport
         {
             Name = name;
             DataType = dataType;
-            Attributes = attributes;
         }
 
         public string Name { get; }
         public Type DataType { get; }
-        public PropertyAttributes Attributes { get; }
 
         public static ProcessDriverDatapointTypeData StdDatapointTypeFromClrType(Type type)
         {
@@ -231,18 +227,14 @@ namespace Lorvinor.Elvis.Server.DesignSupport
         public ProcessDriverDatapointData(Type itemClass, string name, ProcessAddress processAddress,
             ProcessDriverDatapointTypeData datapointType, string displayName)
         {
-            ItemClass = itemClass;
             Name = name;
             ProcessAddress = processAddress;
             DatapointType = datapointType;
-            DisplayName = displayName;
         }
 
-        public Type ItemClass { get; }
         public string Name { get; }
         public ProcessAddress ProcessAddress { get; }
         public ProcessDriverDatapointTypeData DatapointType { get; }
-        public string DisplayName { get; }
         public string SuggestedFolderName { get; set; }
     }
 }

@@ -31,10 +31,10 @@ namespace Opc.UaFx
     public enum OpcNodeCategory { Object, Variable, DataType }
 
     [Flags]
-    public enum OpcAccessLevel { None = 0, CurrentRead = 1, CurrentWrite = 2 }
+    public enum OpcAccessLevel { CurrentRead = 1, CurrentWrite = 2 }
 
     [Flags]
-    public enum OpcNodeChanges { None = 0, ValueChanges = 1 }
+    public enum OpcNodeChanges { ValueChanges = 1 }
 
     /// <summary>A node id: a numeric ("i=85") or string ("s=Name") identifier in a namespace index.</summary>
     public class OpcNodeId
