@@ -34,8 +34,8 @@ namespace Tests
             var opcDt = new DatapointType(typeof(DateTime), "OPCUA_DT");
             Assert.Equal(new byte[] { 22, 10, 10, 11, 30, 5, 0x12, 0x32 },
                 ValueHelper.ConvertProcessValueToSend(opcDt, new DateTime(2022, 10, 10, 11, 30, 5, 123), false, Log));
-            Assert.Equal(new DateTime(1995, 10, 10, 11, 30, 0, 1),
-                ValueHelper.ConvertProcessValueReceived(opcDt, new byte[] { 95, 10, 10, 11, 30, 0, 1, 0 }, false, Log));
+            Assert.Equal(new DateTime(1995, 10, 10, 11, 30, 0, 500),
+                ValueHelper.ConvertProcessValueReceived(opcDt, new byte[] { 95, 10, 10, 11, 30, 0, 0x50, 0x02 }, false, Log));
             Assert.Equal(new byte[3], ValueHelper.ConvertProcessValueReceived(opcDt, new byte[3], false, Log));
             Assert.Equal("2022", ValueHelper.ConvertProcessValueToSend(opcDt, "2022", false, Log));
         }

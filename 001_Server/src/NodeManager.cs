@@ -196,7 +196,7 @@ namespace Server
                     node.Value = (byte)104;
                     break;
                 case "WCHAR":
-                    node.Value = true;
+                    node.Value = (UInt16)104;
                     break;
 
                 case "TIME":

@@ -56,6 +56,7 @@ namespace Lorvinor.Elvis.OpcUa
 
             try
             {
+                _client?.Disconnect();
                 _client = new OpcClient(endPointUri);
 
                 var userName = ConfigObject.UserName;
@@ -97,6 +98,7 @@ namespace Lorvinor.Elvis.OpcUa
         private void ClientDisconnected(object sender, EventArgs e)
         {
             Disconnected = true;
+            Connected = false;
             UnregisterNodes();
             _namespaces = null;
         }
@@ -437,7 +439,7 @@ namespace Lorvinor.Elvis.OpcUa
             Open();     // to make sure the driver is initialized with a datapoint view!
 
             List<ProcessDriverDatapointData> outVector = new List<ProcessDriverDatapointData>();
-            AutoResetEvent done = new AutoResetEvent(false);
+            using AutoResetEvent done = new AutoResetEvent(false);
             Task.Factory.StartNew(async () =>
             {
                 int tries = 0;

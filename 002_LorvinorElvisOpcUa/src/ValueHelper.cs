@@ -199,7 +199,7 @@ namespace Lorvinor.Elvis.OpcUa
                     var hour = bArr8[3];
                     var minute = bArr8[4];
                     var second = bArr8[5];
-                    var ms = bArr8[6];
+                    var ms = (bArr8[6] >> 4) * 100 + (bArr8[6] & 0x0F) * 10 + (bArr8[7] >> 4);
 
                     // DateTime(Int32, Int32, Int32, Int32, Int32, Int32, Int32) 
                     var dt = new DateTime(year, month, day, hour, minute, second, ms);
