@@ -1,7 +1,7 @@
 /*
  * Stand-in for the client side of the Opc.UaFx OPC UA SDK (namespace Opc.UaFx.Client), with only the
  * members that this project's files call. A client attaches to a server of the stand-in that runs in
- * this process; there is no network transport.
+ * this process; there is no network transport, so the security settings are taken and not applied.
  */
 using System;
 using System.Collections.Generic;
@@ -16,26 +16,12 @@ namespace Opc.UaFx.Client
 
     public class OpcSecurityPolicy
     {
-        public OpcSecurityPolicy(OpcSecurityMode mode, OpcSecurityAlgorithm algorithm)
-        {
-            Mode = mode;
-            Algorithm = algorithm;
-        }
-
-        public OpcSecurityMode Mode { get; }
-        public OpcSecurityAlgorithm Algorithm { get; }
+        public OpcSecurityPolicy(OpcSecurityMode mode, OpcSecurityAlgorithm algorithm) { }
     }
 
     public class OpcClientIdentity
     {
-        public OpcClientIdentity(string userName, string password)
-        {
-            UserName = userName;
-            Password = password;
-        }
-
-        public string UserName { get; }
-        public string Password { get; }
+        public OpcClientIdentity(string userName, string password) { }
     }
 
     public class OpcClientSecurity
