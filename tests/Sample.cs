@@ -24,8 +24,8 @@ namespace Tests
         public static OpcServer StartServer()
         {
             NodeManager customServerNodes = new NodeManager();
-            var nodeListManger = OpcNodeSetManager.Create(OpcNodeSet.Load("Opc.Ua.Di.NodeSet2.xml"), OpcNodeSet.Load("PACKML_OPCUA.xml"));
-            var server = new OpcServer(Address, nodeListManger, customServerNodes);
+            var nodeSetManager = OpcNodeSetManager.Create(OpcNodeSet.Load("Opc.Ua.Di.NodeSet2.xml"), OpcNodeSet.Load("PACKML_OPCUA.xml"));
+            var server = new OpcServer(Address, nodeSetManager, customServerNodes);
             server.Start();
             customServerNodes.SubscribeNodes("PackML", server.NodeManagers[0].Nodes);
             return server;

@@ -3,7 +3,7 @@
  * that come from a loaded model. When the server builds its address space, CreateNodes places a
  * folder under the Objects folder with six typed variables and their starting values. After the
  * server starts, SubscribeNodes receives the nodes of another node manager. It picks the data
- * variables whose direct parent is named PackML, gives each a sample value chosen by its data type
+ * variables whose direct parent has the given name, gives each a sample value chosen by its data type
  * name, and attaches the same change handler. That handler is shared by all these variables and
  * prints each value change to the console.
  */
@@ -26,15 +26,15 @@ namespace Server
         /// </summary>
         public void SubscribeNodes(string parentName, OpcReadOnlyNodeCollection nodes)
         {
-            // Only direct children of a node named PackML qualify. Nodes without a parent are
+            // Only direct children of a node named parentName qualify. Nodes without a parent are
             // filtered out before Parent.Name is read, so root nodes cannot throw here.
-            var targetNodes = nodes.Where(k => k.Parent != null && k is OpcDataVariableNode && k.Parent.Name.Value == "PackML")
+            var targetNodes = nodes.Where(k => k.Parent != null && k is OpcDataVariableNode && k.Parent.Name.Value == parentName)
                 .Cast<OpcDataVariableNode>();
 
             // DataType nodes are gathered from the same collection so that SetValue can resolve
             // model-defined types by Id. Types defined in other node managers are not in this
             // list.
-            List<OpcNode> dataTypes = nodes.Where(k => k.Category == OpcNodeCategory.DataType).Cast<OpcNode>().ToList();
+            List<OpcNode> dataTypes = nodes.Where(k => k.Category == OpcNodeCategory.DataType).ToList();
 
             foreach (var node in targetNodes)
             {
@@ -83,7 +83,7 @@ namespace Server
             new OpcDataVariableNode<double>(folderElement, "Temperature", 18.3)
             .AfterApplyChanges += Node_AfterApplyChanges;
 
-            new OpcDataVariableNode<byte>(folderElement, "StatusChar", (byte)0x41)
+            new OpcDataVariableNode<byte>(folderElement, "StatusChar", 0x41)
                .AfterApplyChanges += Node_AfterApplyChanges;
 
              return new IOpcNode[]
@@ -246,9 +246,8 @@ namespace Server
 
             // A byte array is printed one element per line. For example, a three-byte value yields
             // three lines with the same node Id, and any other value is printed once.
-            if (value is byte[])
+            if (value is byte[] bytes)
             {
-                var bytes = value as byte[];
                 foreach (var byteValue in bytes)
                 {
                     Console.WriteLine($"Node value changed received for Process Address: {node.Id.Value}, Value: {byteValue}");

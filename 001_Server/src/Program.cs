@@ -23,19 +23,19 @@ namespace Server
 
                 NodeManager customServerNodes = new NodeManager();
 
-                OpcNodeSetManager nodeListManger;
+                OpcNodeSetManager nodeSetManager;
 
 
                 // Both files are loaded by relative path, so they are looked up relative to the
                 // working directory.
-                var UAFxNodeSet = OpcNodeSet.Load("Opc.Ua.Di.NodeSet2.xml");
-                var packmlServerNode = OpcNodeSet.Load("PACKML_OPCUA.xml");
+                var diNodeSet = OpcNodeSet.Load("Opc.Ua.Di.NodeSet2.xml");
+                var packmlNodeSet = OpcNodeSet.Load("PACKML_OPCUA.xml");
 
-                nodeListManger = OpcNodeSetManager.Create(UAFxNodeSet, packmlServerNode);
+                nodeSetManager = OpcNodeSetManager.Create(diNodeSet, packmlNodeSet);
 
 
                 OpcServer server = new OpcServer("https://localhost:4840/SampleServer",
-                    nodeListManger,
+                    nodeSetManager,
                    customServerNodes);
 
                
@@ -43,7 +43,7 @@ namespace Server
                 Console.WriteLine($"Server {server.Address} started.");
 
 
-                Console.WriteLine($"Press any key to finish the server.");
+                Console.WriteLine("Press any key to finish the server.");
                 // This runs after Start, so the node managers have already created their nodes.
                 customServerNodes.SubscribeNodes("PackML", server.NodeManagers[0].Nodes);
 
