@@ -149,9 +149,9 @@ namespace Lorvinor.Elvis.OpcUa
                 return;
 
             value = ValueHelper.ConvertProcessValueToSend(datapointType, value, ConfigObject.ReverseByteOrder, Log);
-            var writeVal = ValueHelper.ToNamespaceIndex(address, _namespaces, Log) ?? "";
-            Log.Info($"Write value: {value} to nodeId: {writeVal}");
-            _client.WriteNode(writeVal, value);
+            var nodeId = ValueHelper.ToNamespaceIndex(address, _namespaces, Log) ?? "";
+            Log.Info($"Write value: {value} to nodeId: {nodeId}");
+            _client.WriteNode(nodeId, value);
         }
 
         /// <inheritdoc />
@@ -274,7 +274,7 @@ namespace Lorvinor.Elvis.OpcUa
 
             var opcDataType = dataType.UnderlyingType;
 
-            if (GetTypeFromOpcTypeNodeInfo(dataType) != datapoint.DatapointType.DataType && datapoint.DatapointType.DataType != typeof(object) && (int)opcDataType != int.MaxValue && datapoint.DatapointType.DataType != typeof(string) && opcDataType != OpcDataType.String &&
+            if (GetTypeFromOpcTypeNodeInfo(dataType) != datapoint.DatapointType.DataType && datapoint.DatapointType.DataType != typeof(object) && opcDataType != OpcDataType.Undefined && datapoint.DatapointType.DataType != typeof(string) && opcDataType != OpcDataType.String &&
                 !((opcDataType == OpcDataType.Int16 && datapoint.DatapointType.DataType == typeof(int)) ||
                 (opcDataType == OpcDataType.Int32 && datapoint.DatapointType.DataType == typeof(short)) ||
                 (opcDataType == OpcDataType.Float && datapoint.DatapointType.DataType == typeof(double)) ||
@@ -283,7 +283,7 @@ namespace Lorvinor.Elvis.OpcUa
                 (opcDataType == OpcDataType.Int16 && datapoint.DatapointType.DataType == typeof(bool)) ||
                 (opcDataType == OpcDataType.Boolean && datapoint.DatapointType.DataType == typeof(int)) ||
                 (opcDataType == OpcDataType.Int32 && datapoint.DatapointType.DataType == typeof(bool))))
-                return String.Format(Resources.CheckDatapointWrongType, opcDataType.ToString());
+                return String.Format(Resources.CheckDatapointWrongType, opcDataType);
 
             return null;
         }
@@ -338,10 +338,10 @@ namespace Lorvinor.Elvis.OpcUa
                     }
 
                     PropertyAttributes datapointTypeAttributes = PropertyAttributes.None;
-                    if (!datapointTypes.TryGetValue(datapointType, out var datapoingTypeData))
+                    if (!datapointTypes.TryGetValue(datapointType, out var stdDatapointTypeData))
                     {
-                        datapoingTypeData = ProcessDriverDatapointTypeData.StdDatapointTypeFromClrType(datapointType);
-                        datapointTypes.Add(datapointType, datapoingTypeData);
+                        stdDatapointTypeData = ProcessDriverDatapointTypeData.StdDatapointTypeFromClrType(datapointType);
+                        datapointTypes.Add(datapointType, stdDatapointTypeData);
                     }
                     if (variable.IsArray)
                         datapointTypeAttributes |= PropertyAttributes.Array;
@@ -365,7 +365,7 @@ namespace Lorvinor.Elvis.OpcUa
                 }
                 else
                 {
-                    // this is a fodler, walk down the tree:
+                    // this is a folder, walk down the tree:
                     var newPath = path + "\\" +
                                   ((string.IsNullOrEmpty(child.DisplayName.Value)) ? (child.Name.Value ?? "") : (child.DisplayName.Value ?? ""));
                     if (_paths.ContainsKey(newPath))
@@ -438,7 +438,7 @@ namespace Lorvinor.Elvis.OpcUa
         {
             Open();     // to make sure the driver is initialized with a datapoint view!
 
-            List<ProcessDriverDatapointData> outVector = new List<ProcessDriverDatapointData>();
+            List<ProcessDriverDatapointData> datapoints = new List<ProcessDriverDatapointData>();
             using AutoResetEvent done = new AutoResetEvent(false);
             Task.Factory.StartNew(async () =>
             {
@@ -457,14 +457,14 @@ namespace Lorvinor.Elvis.OpcUa
             {
                 var rootNode = _client.BrowseNode(OpcObjectTypes.RootFolder);
                 if (rootNode == null)
-                    return outVector;
+                    return datapoints;
 
                 Dictionary<Type, ProcessDriverDatapointTypeData> datapointTypes = new Dictionary<Type, ProcessDriverDatapointTypeData>();
 
                 var rootName = rootNode.DisplayName.Value;
                 var path = string.IsNullOrEmpty(ConfigObject.OpcServiceName) ? rootName : ConfigObject.OpcServiceName.Replace('/', '_') + "\\" + rootName;
                 _paths.Clear();
-                Browse(rootNode, outVector, datapointTypes, path, progress);
+                Browse(rootNode, datapoints, datapointTypes, path, progress);
             }
             catch (Exception exc)
             {
@@ -472,7 +472,7 @@ namespace Lorvinor.Elvis.OpcUa
                 throw;
             }
 
-            return outVector;
+            return datapoints;
         }
     }
 }
