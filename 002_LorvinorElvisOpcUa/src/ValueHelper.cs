@@ -20,8 +20,8 @@ namespace Lorvinor.Elvis.OpcUa
             switch (dpType.DataType.Name)
             {
                 case "Int16":
-                    if (!(value is short uvalue)) break;
-                    var i16Bytes = BitConverter.GetBytes(uvalue);
+                    if (!(value is short i16value)) break;
+                    var i16Bytes = BitConverter.GetBytes(i16value);
                     Array.Reverse(i16Bytes);
                     return BitConverter.ToInt16(i16Bytes, 0);
 
@@ -159,7 +159,7 @@ namespace Lorvinor.Elvis.OpcUa
                     bytes[3] = (byte)dtValue.Hour;
                     bytes[4] = (byte)dtValue.Minute;
                     bytes[5] = (byte)dtValue.Second;
-                    var smb = MilliscondsToS7BCD(dtValue.Millisecond, ((int)dtValue.DayOfWeek) + 1);
+                    var smb = MillisecondsToS7BCD(dtValue.Millisecond, ((int)dtValue.DayOfWeek) + 1);
                     bytes[6] = smb[0];
                     bytes[7] = smb[1];
                     return bytes;
@@ -181,8 +181,7 @@ namespace Lorvinor.Elvis.OpcUa
                     }
                     var bArr = new byte[] { bValue };
                     var chArr = System.Text.Encoding.ASCII.GetChars(bArr);
-                    opcValue = new string(chArr);
-                    return opcValue;
+                    return new string(chArr);
 
                 case "OPCUA_DT":
                     
@@ -201,25 +200,22 @@ namespace Lorvinor.Elvis.OpcUa
                     var second = bArr8[5];
                     var ms = (bArr8[6] >> 4) * 100 + (bArr8[6] & 0x0F) * 10 + (bArr8[7] >> 4);
 
-                    // DateTime(Int32, Int32, Int32, Int32, Int32, Int32, Int32) 
-                    var dt = new DateTime(year, month, day, hour, minute, second, ms);
-                    return dt;
+                    return new DateTime(year, month, day, hour, minute, second, ms);
             }
             return opcValue;
         }
 
 
 
-        private static byte[] MilliscondsToS7BCD(int milliseconds, int dayOfWeek)
+        private static byte[] MillisecondsToS7BCD(int milliseconds, int dayOfWeek)
         {
-            var source = milliseconds;
             var destination = new byte[2];
-            var result = GetDigits(source).ToList();
+            var result = GetDigits(milliseconds).ToList();
             var third = result.Count >= 3 ? result[2] : 0;
             var second = result.Count >= 2 ? result[1] : 0;
             var first = result.Count >= 1 ? result[0] : 0;
-            destination[0] = (byte)(((byte)(third << 4)) + (byte)second);
-            destination[1] = (byte)(((byte)(first << 4)) + (byte)dayOfWeek);
+            destination[0] = (byte)((third << 4) + second);
+            destination[1] = (byte)((first << 4) + dayOfWeek);
             return destination;
         }
 
