@@ -1,6 +1,6 @@
 /*
  * Does the hosts' part for the OPC UA driver and its designer metadata, and no more. As the designer,
- * it reads the attribute table that 003's assembly provides. As the Elvis server, it creates the
+ * it reads the attribute table that the design assembly provides. As the Elvis server, it creates the
  * driver and its configuration, extracts and checks the datapoints, connects them and reads each.
  * Arguments: [server] [port] [scheme: tcp or https] [service name]; left out, the defaults stay.
  */

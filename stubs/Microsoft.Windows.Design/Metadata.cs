@@ -1,6 +1,6 @@
 /*
  * Stand-in for the designer's attribute-table API (Microsoft.Windows.Design.Extensibility, not served
- * here), with only the members that 003's Metadata.cs calls and the one the designer reads by.
+ * here), with only the members that the design part's Metadata.cs calls and the one the designer reads by.
  */
 using System;
 using System.Collections.Generic;
